@@ -436,6 +436,18 @@ namespace EverMore
 		}
 
 		/// <summary>
+		/// Sets center to the middle of the client area and distance to the step between rings
+		/// </summary>
+		private void InitSize()
+		{
+			Rectangle r = this.ClientRectangle;
+			center = new Point(r.Width/2, r.Height/2);
+			// The outer ring, generation depth-1, keeps its dots NODE_WIDTH inside the edges.
+			distance = new Size((r.Width/2 - NODE_WIDTH) / (depth-1),
+				(r.Height/2 - NODE_WIDTH) / (depth-1));
+		}
+
+		/// <summary>
 		/// •`‰æ
 		/// </summary>
 		private void Page_Paint(object sender, PaintEventArgs e)
