@@ -244,6 +244,7 @@ namespace EverMore
 				this.buffer = new Byte[BUFF_SIZE];
 
 				this.request = (HttpWebRequest)WebRequest.Create(o.uri);				
+				this.request.Referer = reff;
 
 				try { 
 					request.BeginGetResponse(new AsyncCallback(RespCallback), this);
