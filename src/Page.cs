@@ -170,6 +170,7 @@ namespace EverMore
 			this.urlLabel.TabIndex = 1;
 			this.urlLabel.Text = "label1";
 			this.urlLabel.MouseUp += new System.Windows.Forms.MouseEventHandler(this.urlLabel_MouseUp);
+			this.urlLabel.DoubleClick += new System.EventHandler(this.Page_DoubleClick);
 			// 
 			// idleTimer
 			// 
