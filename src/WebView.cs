@@ -60,8 +60,15 @@ namespace EverMore
 				node.StartRead(reff);
 				// BeginInvoke queues AddNode on the window's thread, since the page may only be
 				// changed there.
-				page.BeginInvoke(new Page.AddNodeHandler(page.AddNode),
-					new object[] {this, node});
+				try
+				{
+					page.BeginInvoke(new Page.AddNodeHandler(page.AddNode),
+						new object[] {this, node});
+				}
+				catch(InvalidOperationException)
+				{
+					// The window closed after the stop check above and has no handle left.
+				}
 			}
 			return node;
 		}

@@ -294,10 +294,11 @@ namespace EverMore.Tests
 		[InlineData("stop")]
 		[InlineData("close")]
 		[InlineData("esc")]
+		[InlineData("close while adding")]
 		public void StopCloseAndEscEndTheCrawl(string how)
 		{
 			site.Add("", "a");
-			site.Add("a");
+			site.Add("a", "b");
 			site.Gate.Reset();
 			StartForm start = new StartForm();
 			WebView wv = Go(start, 2);
@@ -307,13 +308,25 @@ namespace EverMore.Tests
 				((Button)start.Controls["stopButton"]).PerformClick();
 			} else if ( how == "close" ) {
 				page.Close();
-			} else {
+			} else if ( how == "esc" ) {
 				Raise(page, "OnKeyPress", new KeyPressEventArgs((char)27));
+			} else {
+				// The read of the start page has passed the stop check and waits for the table of
+				// nodes while the window closes.
+				lock ( Field<object>(wv, "nodes") ) {
+					site.Gate.Set();
+					Settle();
+					page.Close();
+				}
 			}
 			site.Gate.Set();
 			Settle();
-			Assert.Empty(wv.GetNodes(1));
-			Assert.Equal(0, site.Count("a"));
+			// A page made after the stop check is still linked from the start page.
+			int late = how == "close while adding" ? 1 : 0;
+			Assert.Equal(late, wv.GetNodes(1).Count);
+			Assert.Equal(late, ((Node)wv.GetNodes(0)[0]).Count);
+			Assert.Equal(late, site.Count("a"));
+			Assert.Empty(wv.GetNodes(2));
 		}
 
 		[Fact]
