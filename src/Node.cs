@@ -132,7 +132,10 @@ namespace EverMore
 		/// </summary>
 		public IEnumerable GetReveseLinks()
 		{
-			return reverseLinks;
+			// A copy, since reading pages still add to the list while the window draws it.
+			lock ( this.reverseLinks ) {
+				return this.reverseLinks.ToArray();
+			}
 		}
 
 		/// <summary>

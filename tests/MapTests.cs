@@ -338,6 +338,23 @@ namespace EverMore.Tests
 		}
 
 		[Fact]
+		public void ShowLinkDrawsWhilePagesAddTheirLinks()
+		{
+			string[] pages = Enumerable.Range(0, 100).Select(i => "p" + i).ToArray();
+			site.Add("", pages);
+			foreach ( string p in pages ) {
+				site.Add(p, Enumerable.Range(0, 30).Select(i => "q" + i).ToArray());
+			}
+			new WebView(new Uri(site.Root), 2, true);
+			// The window repaints all the while the pages add their reverse links.
+			Assert.True(Pump(() => {
+				Paint(LastPage()).Dispose();
+				return pages.All(p => site.Count(p) == 1);
+			}));
+			Settle();
+		}
+
+		[Fact]
 		public void RingsFitTheWindowAndFollowResize()
 		{
 			site.Add("", "a", "b");
