@@ -278,6 +278,10 @@ namespace EverMore
 					resp = request.EndGetResponse(ar);
 				} catch ( WebException e ) {
 					Console.WriteLine(e.StackTrace);
+					// An error status such as 404 comes with a response that holds the connection.
+					if ( e.Response != null ) {
+						e.Response.Close();
+					}
 					return;
 				}
 
