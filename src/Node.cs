@@ -328,7 +328,7 @@ namespace EverMore
 				int bytes;
 				try {
 					bytes = respStream.EndRead(ar);
-				} catch ( WebException e ) {
+				} catch ( Exception e ) when ( e is WebException || e is IOException ) {
 					Console.WriteLine(e.StackTrace);
 					respStream.Close();
 					return;
