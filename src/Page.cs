@@ -694,6 +694,7 @@ namespace EverMore
 				} else {
 					DrawLink(g, n, mi.Checked);
 				}
+				g.Dispose();
 
 				if ( reverse ) {
 					this.showReverseLinks[n] = !mi.Checked;
