@@ -341,9 +341,10 @@ namespace EverMore.Tests
 		public void ShowLinkDrawsWhilePagesAddTheirLinks()
 		{
 			string[] pages = Enumerable.Range(0, 100).Select(i => "p" + i).ToArray();
+			string[] shared = Enumerable.Range(0, 30).Select(i => "q" + i).ToArray();
 			site.Add("", pages);
 			foreach ( string p in pages ) {
-				site.Add(p, Enumerable.Range(0, 30).Select(i => "q" + i).ToArray());
+				site.Add(p, shared);
 			}
 			new WebView(new Uri(site.Root), 2, true);
 			// The window repaints all the while the pages add their reverse links.
