@@ -130,7 +130,7 @@ namespace EverMore
 		/// <summary>
 		/// Šª‚èU‚ç‚ê‚Ä‚¢‚éƒŠƒ“ƒN
 		/// </summary>
-		public IEnumerable GetReveseLinks()
+		public IEnumerable GetReverseLinks()
 		{
 			// A copy, since reading pages still add to the list while the window draws it.
 			lock ( this.reverseLinks ) {

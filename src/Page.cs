@@ -346,7 +346,7 @@ namespace EverMore
 					Node n = (Node)generations[gen][i];
 					Point p = positions[gen][i];
 
-					foreach ( Node rn in n.GetReveseLinks() ) {
+					foreach ( Node rn in n.GetReverseLinks() ) {
 						g.DrawLine(pen, SearchPosition(rn), p);
 					}
 				}
@@ -731,12 +731,12 @@ namespace EverMore
 
 			if ( clear ) {
 				using ( Pen clearpen = new Pen(this.BackColor) ) {
-					foreach ( Node node in n.GetReveseLinks() ) {
+					foreach ( Node node in n.GetReverseLinks() ) {
 						g.DrawLine(clearpen, SearchPosition(node), my);
 					}
 				}
 			} else {
-				foreach ( Node node in n.GetReveseLinks() ) {
+				foreach ( Node node in n.GetReverseLinks() ) {
 					// Each reverse link takes the colour of the linking page's generation, so a
 					// new pen is made per line.
 					using ( Pen pen = new Pen(genColors[node.Generation]) ) {

@@ -236,7 +236,7 @@ namespace EverMore.Tests
 			site.Add("b", "");
 			WebView wv = Go(new StartForm(), 2);
 			Assert.True(Pump(() => site.Count("a") + site.Count("b") == 2 &&
-				wv.GetNodes(0).Cast<Node>().Single().GetReveseLinks().Cast<Node>().Any()));
+				wv.GetNodes(0).Cast<Node>().Single().GetReverseLinks().Cast<Node>().Any()));
 			Settle();
 
 			Node root = wv.GetNodes(0).Cast<Node>().Single();
@@ -244,9 +244,9 @@ namespace EverMore.Tests
 			Assert.Equal(new[] { site.Root + "a", site.Root + "b" }, gen1.Select(n => n.AbsoluteUri));
 			Assert.Empty(wv.GetNodes(2));
 			Assert.Equal(gen1, root.GetLinks().Cast<Node>().OrderBy(n => n.AbsoluteUri));
-			Assert.Equal(new[] { root }, gen1[0].GetReveseLinks().Cast<Node>());
-			Assert.Equal(new[] { root }, gen1[1].GetReveseLinks().Cast<Node>());
-			Assert.Equal(new[] { gen1[1] }, root.GetReveseLinks().Cast<Node>());
+			Assert.Equal(new[] { root }, gen1[0].GetReverseLinks().Cast<Node>());
+			Assert.Equal(new[] { root }, gen1[1].GetReverseLinks().Cast<Node>());
+			Assert.Equal(new[] { gen1[1] }, root.GetReverseLinks().Cast<Node>());
 			Assert.Equal(1, site.Count(""));
 			Assert.Equal(site.Root, LastPage().Text);
 		}
