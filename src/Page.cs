@@ -234,7 +234,7 @@ namespace EverMore
 		/// <summary>
 		/// ÀŒ³ƒèƒWƒƒƒEƒBƒ“ƒhƒE‚Ì“o˜^
 		/// </summary>
-		public void AddCloseEventHanlder(EventHandler h)
+		public void AddCloseEventHandler(EventHandler h)
 		{
 			this.closeHandlers.Add(h);
 		}
@@ -242,7 +242,7 @@ namespace EverMore
 		/// <summary>
 		/// ÀŒ³ƒèƒWƒƒƒEƒBƒ“ƒhƒE“o˜^‰ğœ
 		/// </summary>
-		public void RemoveCloseEventHanlder(EventHandler h)
+		public void RemoveCloseEventHandler(EventHandler h)
 		{
 			this.closeHandlers.Remove(h);
 		}

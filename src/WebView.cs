@@ -14,7 +14,7 @@ namespace EverMore
 		{
 			depth = initDepth;
 			page = new Page(depth, showLink);
-			page.AddCloseEventHanlder(new EventHandler(ClosePage));
+			page.AddCloseEventHandler(new EventHandler(ClosePage));
 			page.Show();
 			stop = false;
 			nodes = new Hashtable();
