@@ -92,7 +92,7 @@ namespace EverMore
 			return list;
 		}
 
-		private void ClosePage(object sendr, EventArgs ev)
+		private void ClosePage(object sender, EventArgs e)
 		{
 			stop = true;
 		}
