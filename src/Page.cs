@@ -594,7 +594,7 @@ namespace EverMore
 				if ( n != null ) {
 					// depth-1 passes the original Level back, so Level 2 (depth 3) opens the new
 					// view at Level 2.
-					WebView wv = new WebView(n.Uri, depth-1, showLine);
+					new WebView(n.Uri, depth-1, showLine);
 				}
 			}
 		}
@@ -633,7 +633,7 @@ namespace EverMore
 		{
 			Node n = NodeByPosition(lastUrlPosition);
 			if ( n != null ) {
-				WebView wv = new WebView(n.Uri, depth-1, showLine);
+				new WebView(n.Uri, depth-1, showLine);
 			}
 		}
 
