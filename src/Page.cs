@@ -793,9 +793,9 @@ namespace EverMore
 		private void Page_KeyPress(object sender, KeyPressEventArgs e)
 		{
 			switch ( e.KeyChar ) {
-				// Esc (27) notifies the same handlers as Page_Closing, but it does not close the
+				// Esc notifies the same handlers as Page_Closing, but it does not close the
 				// form.
-				case (char)27:
+				case (char)Keys.Escape:
 					EventArgs eArg = new EventArgs();
 					foreach ( EventHandler h in closeHandlers ) {
 						h(this, eArg);
