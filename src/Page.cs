@@ -304,7 +304,7 @@ namespace EverMore
 			}
 
 			for ( int i = 0 ; i < ps.Length ; i++ ) {
-				Position(g, ps[i], (Node)generations[gen][i]);
+				DrawNode(g, ps[i], (Node)generations[gen][i]);
 			}
 
 			if ( showLine ) {
@@ -327,7 +327,7 @@ namespace EverMore
 				DrawLines(g, gen, true);
 			}
 			for ( int i = 0 ; i < ps.Length ; i++ ) {
-				Position(g, ps[i], null);
+				DrawNode(g, ps[i], null);
 			}
 		}
 
@@ -385,7 +385,7 @@ namespace EverMore
 		/// <summary>
 		/// ‚»‚Ì“¯[Šj]‚Ìÿ•W‚ğ‚Ä‚«‚Æ‚¤‚É‚µ‚Ä•`‚­
 		/// </summary>
-		private void Position(Graphics g, Point p, Node n)
+		private void DrawNode(Graphics g, Point p, Node n)
 		{
 			Color c = n == null ? BackColor : GetColor(n);
 
