@@ -18,7 +18,7 @@ namespace EverMore
 		/// <summary>
 		/// ŸÚ¢•ª‚±‚Ì’l‚ğŠ|‚¯‚êG ‚Æƒ‰ƒWƒAƒ“
 		/// </summary>
-		private const double D2R = 0.017453292519943295;
+		private const double D2R = Math.PI / 180;
 
 		/// <summary>
 		/// node‚Ì•
